@@ -31,6 +31,7 @@ namespace ObdaLor.Tests
         {
             Ui.CloseAll();
             _site.Dispose();
+            Directory.Delete(_data, true);
         }
 
         private MainForm OpenHome()
