@@ -47,7 +47,7 @@ namespace ObdaLor.Tests
             var form = OpenHome();
             Assert.False(Ui.Field<Panel>(form, "_splashPanel").Visible);
             Assert.Equal("Ana Sayfa — Kur'an Akademisi", form.Text);
-            Assert.EndsWith("ObdaLorDesktop/1.0.2 | tr-TR", _site.Requests.Find(r => r.StartsWith("/ |")));
+            Assert.EndsWith("ObdaLorDesktop/1.0.2 | tr-TR", _site.FirstRequest("/"));
             Assert.True(Directory.Exists(Path.Combine(_data, "ObdaLor", "Veri")));
 
             Ui.Click(form, "İkinci");

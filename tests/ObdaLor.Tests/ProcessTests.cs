@@ -35,7 +35,7 @@ namespace ObdaLor.Tests
                 try
                 {
                     Ui.Until(() => site.Hits("/") > 0 && site.Hits("/api/config") > 0, "the start page and /api/config");
-                    Assert.Contains("ObdaLorDesktop/1.0.2", site.Requests.Find(r => r.StartsWith("/ |")));
+                    Assert.Contains("ObdaLorDesktop/1.0.2", site.FirstRequest("/"));
                 }
                 finally { app.Kill(); }
             }

@@ -62,6 +62,11 @@ namespace ObdaLor.Tests
             lock (Requests) return Requests.Count(r => r.StartsWith(path + " |"));
         }
 
+        public string FirstRequest(string path)
+        {
+            lock (Requests) return Requests.Find(r => r.StartsWith(path + " |"));
+        }
+
         public static string Page(string title, string body = "")
         {
             return "<html><head><title>" + title + "</title></head><body>" + body + "</body></html>";
