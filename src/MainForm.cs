@@ -432,8 +432,9 @@ namespace ObdaLor
                         {
                             // The 500 ms timeout lets the loop notice _exiting within half a
                             // second. Setting the event on close wakes it at once, and the check
-                            // after WaitOne stops a final show during shutdown.
-                            if (_showEvent.WaitOne(500) && !_exiting)
+                            // after WaitOne stops a final show during shutdown. A signal before
+                            // the handle exists is skipped, as the window is about to show anyway.
+                            if (_showEvent.WaitOne(500) && !_exiting && IsHandleCreated)
                             {
                                 // BeginInvoke moves the call to the UI thread. If the handle is
                                 // gone it throws, and the catch ends the loop.

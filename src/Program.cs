@@ -43,9 +43,12 @@ namespace ObdaLor
                     {
                         var u = a.Substring(6).Trim();
                         // Only the site or a local loopback address is accepted as a start page.
-                        // Any other value is dropped and startUrl stays null.
-                        if (u.StartsWith("https://obdalor.com", StringComparison.OrdinalIgnoreCase) ||
-                            u.StartsWith("http://127.0.0.1:", StringComparison.OrdinalIgnoreCase))
+                        // Any other value is dropped and startUrl stays null. The parsed host must
+                        // be the named one, so a longer host such as obdalor.com.example.org fails.
+                        Uri parsed;
+                        if (Uri.TryCreate(u, UriKind.Absolute, out parsed) &&
+                            (u.StartsWith("https://obdalor.com", StringComparison.OrdinalIgnoreCase) && parsed.Host == "obdalor.com" ||
+                             u.StartsWith("http://127.0.0.1:", StringComparison.OrdinalIgnoreCase) && parsed.Host == "127.0.0.1"))
                             startUrl = u;
                     }
                 }
@@ -191,11 +194,19 @@ namespace ObdaLor
                       "del /f /q \"%~f0\" 2>nul\r\n";
             }
 
+            // The farewell comes before the helper starts, so its one-second wait begins only when
+            // this process is about to exit and its files are no longer locked.
+            if (!silent)
+            {
+                MessageBox.Show("Kur'an Akademisi bilgisayarınızdan kaldırıldı. Tekrar görüşmek üzere!",
+                    "Kur'an Akademisi", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+
             try
             {
-                // Written in the system ANSI code page, which cmd.exe reads better than UTF-8 with
-                // a BOM.
-                File.WriteAllText(helper, cmd, System.Text.Encoding.Default);
+                // Written in the OEM code page, which cmd.exe uses to read batch files, so paths
+                // with Turkish letters come through.
+                File.WriteAllText(helper, cmd, System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
                 var psi = new ProcessStartInfo
                 {
                     FileName = "cmd.exe",
@@ -207,12 +218,6 @@ namespace ObdaLor
                 Process.Start(psi);
             }
             catch { }
-
-            if (!silent)
-            {
-                MessageBox.Show("Kur'an Akademisi bilgisayarınızdan kaldırıldı. Tekrar görüşmek üzere!",
-                    "Kur'an Akademisi", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            }
         }
 
         private static void TryDeleteFile(string path) { try { if (File.Exists(path)) File.Delete(path); } catch { } }

@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace ObdaLor.Tests
@@ -9,6 +12,8 @@ namespace ObdaLor.Tests
     // Desktop and Mono's registry) in a temp folder.
     public class ProcessTests
     {
+        private static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
+
         private static Process Start(string home, string args)
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -20,8 +25,9 @@ namespace ObdaLor.Tests
             psi.EnvironmentVariables["HOME"] = home;
             psi.EnvironmentVariables.Remove("XDG_DATA_HOME");
             psi.EnvironmentVariables.Remove("XDG_CONFIG_HOME");
+            psi.EnvironmentVariables["LANG"] = "tr_TR.UTF-8";
             // The uninstaller's helper runs through stubs/cmd.exe.
-            psi.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(bin, "../../../../../stubs")) + ":" + psi.EnvironmentVariables["PATH"];
+            psi.EnvironmentVariables["PATH"] = Stubs + ":" + psi.EnvironmentVariables["PATH"];
             return Process.Start(psi);
         }
 
@@ -31,7 +37,7 @@ namespace ObdaLor.Tests
             using (var site = new TestSite())
             {
                 site.Pages["/"] = TestSite.Page("Ana Sayfa");
-                var app = Start(Ui.TempDir(), "--url=" + site.Url + " --url=https://example.org/");
+                var app = Start(Ui.TempDir(), "--url=" + site.Url + " --url=https://example.org/ --url=https://obdalor.com.example.org/");
                 try
                 {
                     Ui.Until(() => site.Hits("/") > 0 && site.Hits("/api/config") > 0, "the start page and /api/config");
@@ -44,7 +50,8 @@ namespace ObdaLor.Tests
         [Fact]
         public void SilentUninstallRemovesShortcutsRegistryEntryAndTheWholeFolder()
         {
-            var home = Ui.TempDir();
+            // A Turkish user name: the helper script must carry it in the OEM code page.
+            var home = Path.Combine(Ui.TempDir(), "Şükrü Işık");
             var installDir = Path.Combine(home, ".local/share/ObdaLor");
             Directory.CreateDirectory(Path.Combine(installDir, "runtimes"));
             Directory.CreateDirectory(Path.Combine(home, "Desktop"));
@@ -60,6 +67,32 @@ namespace ObdaLor.Tests
                 Assert.True(app.WaitForExit(20000));
             Assert.False(File.Exists(shortcut));
             Assert.False(Directory.Exists(key));
+            Ui.Until(() => !Directory.Exists(installDir), "the helper script to remove the folder");
+        }
+
+        [Fact]
+        public void UninstallRemovesTheFilesOnlyAfterTheLastMessageIsClosed()
+        {
+            var data = Ui.TempDir();
+            var installDir = Path.Combine(data, "ObdaLor");
+            Directory.CreateDirectory(installDir);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+            bool keptWhileShown = false;
+            // Answers Yes to both questions; the farewell stays open for two seconds first.
+            var answer = new System.Windows.Forms.Timer { Interval = 300 };
+            answer.Tick += (_, __) =>
+            {
+                foreach (var box in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (box.Text == "Kur'an Akademisi") { Thread.Sleep(2000); keptWhileShown = Directory.Exists(installDir); }
+                    box.Controls.OfType<Button>().First(b => b.Text == "Yes" || b.Text == "OK").PerformClick();
+                }
+            };
+            answer.Start();
+            Uninstaller.Run(false);
+            answer.Dispose();
+            Assert.True(keptWhileShown);
             Ui.Until(() => !Directory.Exists(installDir), "the helper script to remove the folder");
         }
     }
