@@ -9,7 +9,8 @@ using Xunit;
 namespace ObdaLor.Tests
 {
     // ObdaLor.exe started as the user starts it, with HOME (and so LocalApplicationData, the
-    // Desktop and Mono's registry) in a temp folder.
+    // Desktop and Mono's registry) in a temp folder. The asking uninstall runs in this process,
+    // where its message boxes can be answered.
     public class ProcessTests
     {
         private static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs"));
