@@ -423,7 +423,7 @@ namespace ObdaLor
             {
                 // The event name is shared across processes, so another launch can Set it to bring
                 // this window forward. AutoReset makes each Set wake the waiting thread once.
-                _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, "ObdaLorDesktopApp_ShowWindow_v1");
+                _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, Program.ShowEventName);
                 _showListenerThread = new Thread(() =>
                 {
                     while (!_exiting)
