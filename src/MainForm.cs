@@ -343,8 +343,7 @@ namespace ObdaLor
                 });
 
                 if (string.IsNullOrWhiteSpace(json)) return;
-                var jsSerializer = new JavaScriptSerializer();
-                var cfg = jsSerializer.Deserialize<Dictionary<string, object>>(json);
+                var cfg = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
                 if (cfg == null) return;
 
                 var custom = new List<Dictionary<string, object>>();
