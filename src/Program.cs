@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -206,7 +208,7 @@ namespace ObdaLor
             {
                 // Written in the OEM code page, which cmd.exe uses to read batch files, so paths
                 // with Turkish letters come through.
-                File.WriteAllText(helper, cmd, System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
+                File.WriteAllText(helper, cmd, Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
                 var psi = new ProcessStartInfo
                 {
                     FileName = "cmd.exe",
