@@ -366,9 +366,8 @@ namespace ObdaLor
                     }
                 }
 
-                // This method continues on a pool thread, so the menu is rebuilt on the UI thread
-                // through BeginInvoke. The handle check keeps BeginInvoke from being called after
-                // the form is gone.
+                // The menu is rebuilt on the UI thread through BeginInvoke. The handle check keeps
+                // BeginInvoke from being called after the form is gone.
                 if (!IsDisposed && IsHandleCreated)
                 {
                     BeginInvoke(new Action(() =>
